@@ -46,6 +46,13 @@ namespace FREQ7 {
         private bool m_useXPmethods;
         private XPAudio m_xpAudio = null;
 
+        /// <summary>
+        /// The system mixer on Windows XP, else null.
+        /// </summary>
+        internal XPAudio XPAudio {
+            get { return m_xpAudio; }
+        }
+
 
         private Window1 m_window;
         
