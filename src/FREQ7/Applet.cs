@@ -137,8 +137,10 @@ namespace FREQ7 {
         }
 
         private void Redraw() {
-            // Covers the whole screen with the background before the icons are laid over it.
+            // Covers the whole screen with the background before the icons are laid over it. No
+            // icon stands drawn then, so each lit one is drawn again.
             Draw(0, 0, 0, 0, m_backgroundBitmap.Width, m_backgroundBitmap.Height, m_backgroundBitmap);
+            m_dolbyOn = m_gamingOn = m_voiceOn = m_musicOn = false;
 
             RedrawDolby();
             RedrawEq();

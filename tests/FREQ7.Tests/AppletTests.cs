@@ -50,5 +50,17 @@ namespace FREQ7.Tests {
             WaitForShown(applet, MusicPoint, Fill(Resources.AppletMusicOn));
             Assert.Equal(Fill(Resources.AppletBackground), Shown(applet, VoicePoint));
         }
+
+        [Fact]
+        public void SecondActivationShowsTheLitIconsAgain() {
+            ConexantMethods.SetDolbyMode(ConexantMethods.Dolby.Enable);
+            ConexantMethods.SetCustomEq(ConexantMethods.Equalizer.Gaming);
+            Applet applet = new Applet(null);
+            applet.OnAppletActive(0, 0);
+            applet.OnAppletActive(0, 0);
+
+            Assert.Equal(Fill(Resources.AppletDolbyOn), Shown(applet, DolbyPoint));
+            Assert.Equal(Fill(Resources.AppletGamingOn), Shown(applet, GamingPoint));
+        }
     }
 }
