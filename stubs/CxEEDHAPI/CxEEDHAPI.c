@@ -1,11 +1,18 @@
 /* Stand-in for CxEEDHAPI.dll, the headset driver's API (a device, not rebuilt). It keeps the
  * driver's state (Dolby mode, equalizer, volume per device, mute per mute device) and answers
- * reads from it. Its event handles are 0: no device here signals an event. Built as
- * libCxEEDHAPI.so, which Mono loads for DllImport("CxEEDHAPI.dll"). */
+ * reads from it. No device here signals an event: its event handles are 0, but on Windows the
+ * device connect and disconnect handles are events that nothing signals, for the monitor's wait.
+ * Built as libCxEEDHAPI.so, which Mono loads for DllImport("CxEEDHAPI.dll"), or on Windows as
+ * CxEEDHAPI.dll. */
 #include <stdint.h>
+#ifdef _WIN32
+#include <windows.h>
+#endif
 
+#ifndef S_OK
 #define S_OK 0
 #define E_FAIL ((int)0x80004005)
+#endif
 
 static uint64_t mode = 0;
 static uint64_t customEq = 5;
@@ -16,7 +23,14 @@ int InitEEDHDLL(void) { return S_OK; }
 void FreeEEDHDLL(void) { }
 
 void *GetEventHandle(int device) { return 0; }
-void *GetDeviceEventHandle(int bIn) { return 0; }
+void *GetDeviceEventHandle(int bIn)
+{
+#ifdef _WIN32
+    return CreateEvent(NULL, TRUE, FALSE, NULL);
+#else
+    return 0;
+#endif
+}
 void *GetDolbyEventHandle(int eventType) { return 0; }
 void *GetHwMicMuteEventHandle(int type) { return 0; }
 
