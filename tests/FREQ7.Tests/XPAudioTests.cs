@@ -1,4 +1,6 @@
 namespace FREQ7.Tests {
+    using System;
+    using System.Runtime.InteropServices;
     using ValnoLio.XP;
     using Xunit;
 
@@ -6,6 +8,17 @@ namespace FREQ7.Tests {
     /// The Windows XP mixer path over the winmm stand-in. Its hidden window needs an X display.
     /// </summary>
     public class XPAudioTests {
+        [StructLayout(LayoutKind.Sequential)]
+        private struct MallInfo2 {
+            public UIntPtr arena, ordblks, smblks, hblks, hblkhd, usmblks, fsmblks, uordblks, fordblks, keepcost;
+        }
+
+        /// <summary>
+        /// glibc's count of the bytes that malloc has handed out, which CoTaskMem takes from.
+        /// </summary>
+        [DllImport("libc")]
+        private static extern MallInfo2 mallinfo2();
+
         [Fact]
         public void MasterVolumeAndMuteReachTheMixer() {
             using(XPAudio audio = new XPAudio()) {
@@ -16,6 +29,29 @@ namespace FREQ7.Tests {
                 Assert.True(audio.Mute);
                 audio.Mute = false;
                 Assert.False(audio.Mute);
+            }
+        }
+
+        [Fact]
+        public void MixerReadsAndWritesFreeTheirBuffers() {
+            using(XPAudio audio = new XPAudio()) {
+                long[] growth = new long[5];
+
+                // Other threads allocate and free too, so the median of five rounds is taken.
+                for(int round = 0; round < growth.Length; round++) {
+                    long before = (long)mallinfo2().uordblks;
+
+                    for(int i = 0; i < 4000; i++) {
+                        audio.Mute = i % 2 == 0;
+                    }
+
+                    growth[round] = (long)mallinfo2().uordblks - before;
+                }
+
+                // A toggle reads four times and writes once. A buffer left by either adds at least
+                // 32 bytes a toggle, so 128000 a round.
+                Array.Sort(growth);
+                Assert.InRange(growth[2], long.MinValue, 32000);
             }
         }
     }

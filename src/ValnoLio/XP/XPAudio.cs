@@ -58,7 +58,7 @@ namespace ValnoLio.XP
         {
             // Finds the line of the given component type, then its control of type ctrlType, and
             // reads that control's current value. Returns true only when both lookups succeed. If
-            // the line is not found, value stays -1.
+            // the line or the control is not found, or the read fails, value stays -1.
             int result;
             Boolean mixerStatus = false;
             value = -1;
@@ -99,6 +99,7 @@ namespace ValnoLio.XP
                 {
                     mixerStatus = false;
                 }
+                Marshal.FreeCoTaskMem(lineControls.pamxctrl);
 
                 int detailSize = Marshal.SizeOf(typeof(MixerDetails));
                 int volSize = Marshal.SizeOf(typeof(UnsignedMixerDetails));
@@ -112,7 +113,11 @@ namespace ValnoLio.XP
 
                 result = NativeMethods.mixerGetControlDetailsA(mixerId, ref mixerDetails, MIXER_SETCONTROLDETAILSF_VALUE);
                 mixerVolDetails = (UnsignedMixerDetails)Marshal.PtrToStructure(mixerDetails.paDetails, typeof(UnsignedMixerDetails));
-                value = mixerVolDetails.dwValue;
+                Marshal.FreeCoTaskMem(mixerDetails.paDetails);
+                if (mixerStatus && result == MMSYSERR_NOERROR)
+                {
+                    value = mixerVolDetails.dwValue;
+                }
 
                 return mixerStatus;
             }
@@ -138,6 +143,7 @@ namespace ValnoLio.XP
             mixerDetails.paDetails = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(UnsignedMixerDetails)));
             Marshal.StructureToPtr(mixerVolDetails, mixerDetails.paDetails, false);
             result = NativeMethods.mixerSetControlDetails(mixerId, ref mixerDetails, MIXER_SETCONTROLDETAILSF_VALUE);
+            Marshal.FreeCoTaskMem(mixerDetails.paDetails);
 
             if (result == MMSYSERR_NOERROR)
             {
@@ -228,8 +234,8 @@ namespace ValnoLio.XP
                     }
                     Mixer mix = new Mixer();
                     int curVal;
-                    XPAudio.GetMixer(m_MixerControl, CONST_LINE_COMPONENT_SPEAKERS, CONST_MUTE, out mix, out curVal);
-                    if (curVal != muteVal)
+                    Boolean found = XPAudio.GetMixer(m_MixerControl, CONST_LINE_COMPONENT_SPEAKERS, CONST_MUTE, out mix, out curVal);
+                    if (found && curVal != muteVal)
                     {
                         XPAudio.SetMixer(m_MixerControl, mix, CONST_MUTE, muteVal);
                     }
@@ -307,8 +313,8 @@ namespace ValnoLio.XP
                     }
                     Mixer mix = new Mixer();
                     int curVal;
-                    XPAudio.GetMixer(m_MicrophoneMixerControl, CONST_LINE_COMPONENT_MICROPHONE, CONST_MUTE, out mix, out curVal);
-                    if (curVal != muteVal)
+                    Boolean found = XPAudio.GetMixer(m_MicrophoneMixerControl, CONST_LINE_COMPONENT_MICROPHONE, CONST_MUTE, out mix, out curVal);
+                    if (found && curVal != muteVal)
                     {
                         XPAudio.SetMixer(m_MicrophoneMixerControl, mix, CONST_MUTE, muteVal);
                     }
@@ -331,6 +337,7 @@ namespace ValnoLio.XP
 
         public void Dispose()
         {
+            HiddenWindow.WindowsMessageReceived -= new EventHandler<MessageReceivedEventArgs>(HiddenWindow_WindowsMessage);
             NativeMethods.mixerClose(m_MixerControl);
             NativeMethods.mixerClose(m_MicrophoneMixerControl);
         }
