@@ -1,6 +1,8 @@
 namespace FREQ7.Tests {
     using System;
     using System.Runtime.InteropServices;
+    using System.Threading;
+    using System.Windows.Forms;
     using ValnoLio.XP;
     using Xunit;
 
@@ -53,6 +55,22 @@ namespace FREQ7.Tests {
                 Array.Sort(growth);
                 Assert.InRange(growth[2], long.MinValue, 32000);
             }
+        }
+
+        [Fact]
+        public void AHandlerThatThrowsLeavesTheHiddenWindowUsable() {
+            HiddenWindow window = new HiddenWindow();
+            Control form = Control.FromHandle(window.WindowHandle);
+            EventHandler<MessageReceivedEventArgs> handler = delegate { throw new InvalidOperationException(); };
+
+            HiddenWindow.WindowsMessageReceived += handler;
+            form.Invoke((MethodInvoker)delegate { form.Width += 10; });
+            HiddenWindow.WindowsMessageReceived -= handler;
+
+            Thread watcher = new Thread(delegate() { window.WatchMessage(0x3D1); });
+            watcher.IsBackground = true;
+            watcher.Start();
+            Assert.True(watcher.Join(5000));
         }
     }
 }

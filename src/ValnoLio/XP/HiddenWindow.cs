@@ -48,12 +48,18 @@ namespace ValnoLio.XP
                 // The reader lock is held while handlers run, so RegisterEventForMessage waits
                 // until they return. Handlers run on the loop thread.
                 _lock.AcquireReaderLock(-1);
-                if (HiddenWindow.WindowsMessageReceived != null)
+                try
                 {
-                    HiddenWindow.WindowsMessageReceived(this, new MessageReceivedEventArgs(m));
+                    if (HiddenWindow.WindowsMessageReceived != null)
+                    {
+                        HiddenWindow.WindowsMessageReceived(this, new MessageReceivedEventArgs(m));
+                    }
+                    base.WndProc(ref m);
                 }
-                base.WndProc(ref m);
-                _lock.ReleaseReaderLock();
+                finally
+                {
+                    _lock.ReleaseReaderLock();
+                }
                 GC.Collect();
             }
         }
