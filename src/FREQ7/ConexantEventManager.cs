@@ -326,6 +326,13 @@ namespace FREQ7 {
                 }
             }
 
+            dolbyOnEvent.Close();
+            dolbyOffEvent.Close();
+            deviceMonEvent.Close();
+            volumeMonEvent.Close();
+            hardwareMicOn.Close();
+            hardwareMicMute.Close();
+
             PR("Thread_WaitForEvents: Exiting");
         }
 
@@ -340,11 +347,11 @@ namespace FREQ7 {
         void Event_ExecutionTimer_Elapsed(object sender, ElapsedEventArgs e) {
             EventType eventType;
 
-            if(0 == m_eventQueue.Count) {
-                return;
-            }
-
             lock(m_eventQueueLock) {
+                if(0 == m_eventQueue.Count) {
+                    return;
+                }
+
                 eventType = m_eventQueue.Dequeue();
             }
                 
