@@ -119,10 +119,17 @@ namespace FREQ7
                 PR("Thread_DeviceConnectionMonitor: Failed to get the Disconnect event handle");
             }
 
+            // An event whose driver handle is missing keeps its own handle, which nothing sets.
             ManualResetEvent connectEvent = new ManualResetEvent(false);
-            connectEvent.SafeWaitHandle = connectHandle;
+            if (connectHandle != null)
+            {
+                connectEvent.SafeWaitHandle = connectHandle;
+            }
             ManualResetEvent disconnectEvent = new ManualResetEvent(false);
-            disconnectEvent.SafeWaitHandle = disconnectHandle;
+            if (disconnectHandle != null)
+            {
+                disconnectEvent.SafeWaitHandle = disconnectHandle;
+            }
 
             int ret = 0;
             bool exit = false;
@@ -153,6 +160,9 @@ namespace FREQ7
                     exit = true;
                 }
             }
+
+            connectEvent.Close();
+            disconnectEvent.Close();
 
             PR("Thread_DeviceConnectionMonitor: Exiting");
         }
