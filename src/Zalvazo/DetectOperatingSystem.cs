@@ -34,7 +34,7 @@ namespace Zalvazo
 					case 0: os = OS.Windows95;
 						break;
 					case 10:
-						if (ver.Revision.ToString() == "2222A")
+						if (ver.Build == 2222)
 						{
 							os = OS.Windows98SE;
 						}
