@@ -176,6 +176,7 @@ namespace FREQ7 {
                     }
                 }
             } catch {
+                m_dolbyOn = false;
                 DrawIcon(m_backgroundBitmap, m_dolbyRect);
                 UpdateScreen();
             }
