@@ -50,8 +50,8 @@ namespace FREQ7.Tests {
                     growth[round] = (long)mallinfo2().uordblks - before;
                 }
 
-                // A toggle reads four times and writes once. A buffer left by either adds at least
-                // 32 bytes a toggle, so 128000 a round.
+                // A toggle reads the mixer twice, with two buffers each, and writes once, with one.
+                // Any of them left behind adds at least 32 bytes a toggle, so 128000 a round.
                 Array.Sort(growth);
                 Assert.InRange(growth[2], long.MinValue, 32000);
             }
