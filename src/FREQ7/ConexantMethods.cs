@@ -21,22 +21,21 @@ namespace FREQ7 {
         }
 
         /// <summary>
-        /// Flag values matching the SOUNDSOURCE_* constants below. A combined mode such as 0x0A
-        /// equals neither Enable nor Mixdown.
+        /// Flag values. A combined mode such as 0x0A equals neither Enable nor Mixdown.
         /// </summary>
         public enum Dolby : ulong {
-            Disabled = 0x00000000,
-            Enable = 0x00000002,
-            Mixdown = 0x00000008
+            Disabled = SOUNDSOURCE_DOLBY_DISABLE,
+            Enable = SOUNDSOURCE_VHP_ENABLE,
+            Mixdown = SOUNDSOURCE_MIXDOWN_ENABLE
         }
 
         /// <summary>
-        /// Values match SOUNDSOURCE_CUSTOMEQ_* and are widened to ulong for SetCustomEQ.
+        /// Values are widened to ulong for SetCustomEQ.
         /// </summary>
         public enum Equalizer : int {
-            Music = 0x00000001,
-            Voice = 0x00000003,
-            Gaming = 0x00000005,
+            Music = SOUNDSOURCE_CUSTOMEQ_MUSIC,
+            Voice = SOUNDSOURCE_CUSTOMEQ_VOICE,
+            Gaming = SOUNDSOURCE_CUSTOMEQ_GAMING,
         }
 
         public enum Device : int {
