@@ -117,33 +117,33 @@ namespace FREQ7 {
         }
 
         internal static SafeWaitHandle GetMonitorEventHandle(Device device) {
-            IntPtr reg = GetEventHandle((int)device);
+            IntPtr handle = GetEventHandle((int)device);
 
-            if(reg == IntPtr.Zero) {
+            if(handle == IntPtr.Zero) {
                 return null;
             }
 
-            return new SafeWaitHandle(reg, true);
+            return new SafeWaitHandle(handle, true);
         }
 
         internal static SafeWaitHandle GetDeviceEventHandle(DeviceEventType type) {
-            IntPtr reg = GetDeviceEventHandle((int)type);
+            IntPtr handle = GetDeviceEventHandle((int)type);
 
-            if(reg == IntPtr.Zero) {
+            if(handle == IntPtr.Zero) {
                 return null;
             }
 
-            return new SafeWaitHandle(reg, true);
+            return new SafeWaitHandle(handle, true);
         }
 
         internal static SafeWaitHandle GetDolbyEventHandle(DolbyEventType type) {
-            IntPtr reg = GetDolbyEventHandle((int)type);
+            IntPtr handle = GetDolbyEventHandle((int)type);
 
-            if(reg == IntPtr.Zero) {
+            if(handle == IntPtr.Zero) {
                 return null;
             }
 
-            return new SafeWaitHandle(reg, true);
+            return new SafeWaitHandle(handle, true);
         }
 
         internal static bool SetDolbyMode(Dolby mode) {
@@ -207,24 +207,23 @@ namespace FREQ7 {
 
         internal static bool GetCustomEq(ref Equalizer mode) {
             ulong ulongMode = 0;
-            int resultOk = 0;
+            int result = GetCustomEQ(ref ulongMode);
 
-            resultOk = GetCustomEQ(ref ulongMode);
             // The value is cast without a check, so a driver value other than 1, 3 or 5 gives an
             // unnamed Equalizer that matches no preset.
             mode = (Equalizer)ulongMode;
 
-            return resultOk == S_OK;
+            return result == S_OK;
         }
 
         internal static SafeWaitHandle GetHardwareMicMuteEventHandle(HardwareMicMuteEventType type) {
-            IntPtr reg = GetHwMicMuteEventHandle((int)type);
+            IntPtr handle = GetHwMicMuteEventHandle((int)type);
 
-            if(reg == IntPtr.Zero) {
+            if(handle == IntPtr.Zero) {
                 return null;
             }
 
-            return new SafeWaitHandle(reg, true);
+            return new SafeWaitHandle(handle, true);
         }
     }
 }
