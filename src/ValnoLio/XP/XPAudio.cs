@@ -161,7 +161,7 @@ namespace ValnoLio.XP
             get
             {
                 int value;
-                Mixer mixer = new Mixer();
+                Mixer mixer;
                 XPAudio.GetMixer(m_MixerControl, CONST_LINE_COMPONENT_SPEAKERS, CONST_VOLUME, out mixer, out value);
                 return value;
             }
@@ -169,9 +169,9 @@ namespace ValnoLio.XP
             {
                 try
                 {
-                    int value1;
-                    Mixer mix = new Mixer();
-                    XPAudio.GetMixer(m_MixerControl, CONST_LINE_COMPONENT_SPEAKERS, CONST_VOLUME, out mix, out value1);
+                    int currentValue;
+                    Mixer mix;
+                    XPAudio.GetMixer(m_MixerControl, CONST_LINE_COMPONENT_SPEAKERS, CONST_VOLUME, out mix, out currentValue);
                     // The 0 to 100 input is scaled in whole steps of lMaximum / 100. With lMaximum
                     // 65535 each step is 655, so 50 gives 32750 and 100 gives 65500. An input of
                     // 101 gives 66155, which is clamped to 65535. A negative input is clamped to
@@ -187,8 +187,8 @@ namespace ValnoLio.XP
                     }
                     XPAudio.SetMixer(m_MixerControl, mix, CONST_VOLUME, newValue);
                     // Reads back the value the mixer actually holds, to confirm the write.
-                    XPAudio.GetMixer(m_MixerControl, CONST_LINE_COMPONENT_SPEAKERS, CONST_VOLUME, out mix, out value1);
-                    int delta = newValue - value1;
+                    XPAudio.GetMixer(m_MixerControl, CONST_LINE_COMPONENT_SPEAKERS, CONST_VOLUME, out mix, out currentValue);
+                    int delta = newValue - currentValue;
                     // Squaring the difference accepts a read-back that is off by at most 1 either
                     // way: 1 squared is 1, while 2 squared is 4.
                     if (delta * delta > 2)
@@ -208,8 +208,8 @@ namespace ValnoLio.XP
             get
             {
                 int value;
-                Mixer mix1 = new Mixer();
-                XPAudio.GetMixer(m_MixerControl, CONST_LINE_COMPONENT_SPEAKERS, CONST_MUTE, out mix1, out value);
+                Mixer mix;
+                XPAudio.GetMixer(m_MixerControl, CONST_LINE_COMPONENT_SPEAKERS, CONST_MUTE, out mix, out value);
                 // Any value other than CONST_MUTE_MUTED counts as unmuted, including -1 when the
                 // line is not found.
                 if (CONST_MUTE_MUTED == value)
@@ -232,7 +232,7 @@ namespace ValnoLio.XP
                     {
                         muteVal = CONST_MUTE_MUTED;
                     }
-                    Mixer mix = new Mixer();
+                    Mixer mix;
                     int curVal;
                     Boolean found = XPAudio.GetMixer(m_MixerControl, CONST_LINE_COMPONENT_SPEAKERS, CONST_MUTE, out mix, out curVal);
                     if (found && curVal != muteVal)
@@ -248,7 +248,7 @@ namespace ValnoLio.XP
             get
             {
                 int value;
-                Mixer mixer = new Mixer();
+                Mixer mixer;
                 // Returns the raw mixer value, or -1 if the microphone line is not found.
                 XPAudio.GetMixer(m_MicrophoneMixerControl, CONST_LINE_COMPONENT_MICROPHONE, CONST_VOLUME, out mixer, out value);
                 return value;
@@ -257,9 +257,9 @@ namespace ValnoLio.XP
             {
                 try
                 {
-                    int value1;
-                    Mixer mix = new Mixer();
-                    XPAudio.GetMixer(m_MicrophoneMixerControl, CONST_LINE_COMPONENT_MICROPHONE, CONST_VOLUME, out mix, out value1);
+                    int currentValue;
+                    Mixer mix;
+                    XPAudio.GetMixer(m_MicrophoneMixerControl, CONST_LINE_COMPONENT_MICROPHONE, CONST_VOLUME, out mix, out currentValue);
                     // Uses the same whole-step scaling and clamping as MasterVolume.
                     int newValue = (mix.lMaximum / 100) * value;
                     if (newValue > mix.lMaximum)
@@ -271,8 +271,8 @@ namespace ValnoLio.XP
                         newValue = mix.lMinimum;
                     }
                     XPAudio.SetMixer(m_MicrophoneMixerControl, mix, CONST_VOLUME, newValue);
-                    XPAudio.GetMixer(m_MicrophoneMixerControl, CONST_LINE_COMPONENT_MICROPHONE, CONST_VOLUME, out mix, out value1);
-                    int delta = newValue - value1;
+                    XPAudio.GetMixer(m_MicrophoneMixerControl, CONST_LINE_COMPONENT_MICROPHONE, CONST_VOLUME, out mix, out currentValue);
+                    int delta = newValue - currentValue;
                     if (delta * delta > 2)
                     {
                         throw new Exception("Cannot Set Volume");
@@ -291,8 +291,8 @@ namespace ValnoLio.XP
             get
             {
                 int value;
-                Mixer mix1 = new Mixer();
-                XPAudio.GetMixer(m_MicrophoneMixerControl, CONST_LINE_COMPONENT_MICROPHONE, CONST_MUTE, out mix1, out value);
+                Mixer mix;
+                XPAudio.GetMixer(m_MicrophoneMixerControl, CONST_LINE_COMPONENT_MICROPHONE, CONST_MUTE, out mix, out value);
                 if (CONST_MUTE_MUTED == value)
                 {
                     return true;
@@ -311,7 +311,7 @@ namespace ValnoLio.XP
                     {
                         muteVal = CONST_MUTE_MUTED;
                     }
-                    Mixer mix = new Mixer();
+                    Mixer mix;
                     int curVal;
                     Boolean found = XPAudio.GetMixer(m_MicrophoneMixerControl, CONST_LINE_COMPONENT_MICROPHONE, CONST_MUTE, out mix, out curVal);
                     if (found && curVal != muteVal)
