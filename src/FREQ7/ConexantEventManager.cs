@@ -108,7 +108,7 @@ namespace FREQ7 {
             if(m_useXPmethods) {
                 // Scales the mixer's 0-65535 range to the slider's 0-100, truncating. For example,
                 // 32768 / 655.35 = 50.002 gives 50, and 65535 gives 100.
-                headphoneVolume = (int)((float)m_xpAudio.MasterVolume / 655.35);
+                headphoneVolume = (int)(m_xpAudio.MasterVolume / 655.35);
                 headphoneMute = m_xpAudio.Mute;
             } else {
 
@@ -125,7 +125,7 @@ namespace FREQ7 {
                 }
             }
 
-            headphoneVolumeDouble = (double)headphoneVolume;
+            headphoneVolumeDouble = headphoneVolume;
             if(headphoneVolumeDouble != m_window.w_volume.Value) {
                 m_window.w_volume.Value = headphoneVolumeDouble;
             }
@@ -139,7 +139,7 @@ namespace FREQ7 {
 
             if(m_useXPmethods) {
                 //convert XPMic volume range from 0-65535 to 0-100
-                micVolume = (int)((float)m_xpAudio.MicrophoneVolume / 655.35);
+                micVolume = (int)(m_xpAudio.MicrophoneVolume / 655.35);
                 micMute = m_xpAudio.MicrophoneMute;
             } else {
                 if(!ConexantMethods.GetDeviceVolume(ConexantMethods.Device.Mic, ref micVolume)) {
@@ -152,7 +152,7 @@ namespace FREQ7 {
                 }
             }
         
-            micVolumeDouble = (double)micVolume;
+            micVolumeDouble = micVolume;
             if(micVolumeDouble != m_window.w_mic.Value) {
                 m_window.w_mic.Value = micVolumeDouble;
             }
