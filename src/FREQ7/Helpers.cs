@@ -6,7 +6,7 @@ namespace FREQ7
     {
         public static Thread StartThread(ThreadStart thread)
         {
-            Thread t = new Thread(new ThreadStart(thread));
+            Thread t = new Thread(thread);
             // A background thread does not keep the process alive, so the monitor ends with the
             // application even without Stop.
             t.IsBackground = true;
