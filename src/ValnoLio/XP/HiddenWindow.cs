@@ -68,10 +68,10 @@ namespace ValnoLio.XP
         static MessageWindow _window;
         static IntPtr _windowHandle;
         static SynchronizationContext _context;
-        static ManualResetEvent m_ManualResetEvent;
+        static ManualResetEvent m_windowCreated;
 
         public static event EventHandler<MessageReceivedEventArgs> WindowsMessageReceived;
-        static Thread t;
+        static Thread _thread;
 
         // You need to keep the HiddenWindow object itself alive as long as you want events delievered 
         public void WatchMessage(int message)
@@ -95,7 +95,7 @@ namespace ValnoLio.XP
             _windowHandle = _window.Handle;
             // This is set only after the handle exists, so the waiting caller never reads an empty
             // handle.
-            m_ManualResetEvent.Set();
+            m_windowCreated.Set();
             // Application.Run with no form runs the message loop on this thread without ever
             // showing the window.
             Application.Run();
@@ -113,14 +113,14 @@ namespace ValnoLio.XP
                     HiddenWindow._context = AsyncOperationManager.SynchronizationContext;
                     // The event is disposed after WaitOne returns, by which point StartLoop has
                     // already set it.
-                    using (m_ManualResetEvent = new ManualResetEvent(false))
+                    using (m_windowCreated = new ManualResetEvent(false))
                     {
-                        t = new Thread(new ThreadStart(StartLoop));
-                        t.Name = "SimConnect Notification Loop";
+                        _thread = new Thread(new ThreadStart(StartLoop));
+                        _thread.Name = "SimConnect Notification Loop";
                         // As a background thread, the loop does not keep the process alive.
-                        t.IsBackground = true;
-                        t.Start();
-                        m_ManualResetEvent.WaitOne();
+                        _thread.IsBackground = true;
+                        _thread.Start();
+                        m_windowCreated.WaitOne();
                     }
                 }
             }
